@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Threading;
 using Utils = BrarozaCommon.Util;
 using BrarozaCommon;
@@ -189,7 +190,7 @@ namespace SingleLogin
                     string[] arr = message.Split('|');
                     if (arr.Length == 2)
                     {
-                        pwd = Util.Decrypt(arr[1], arr[0]);
+                        pwd = System.Text.Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(arr[1]), null, DataProtectionScope.CurrentUser));
                         username = arr[0];
                     }
                 }
@@ -223,7 +224,7 @@ namespace SingleLogin
                 str = str + "\\userinfo.txt";
                 Utils.Log("Save username and pwd: file paht=" + str);
                 FileStream fs = new FileStream(str, FileMode.Create, FileAccess.Write);
-                string pwdEncryted = Utils.Encrypt(strPassword, strUsername);
+                string pwdEncryted = Convert.ToBase64String(ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(strPassword), null, DataProtectionScope.CurrentUser));
 
                 StreamWriter sw = new StreamWriter(fs);
                 sw.Write(strUsername + "|" + pwdEncryted);

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using BrarozaCommon;
@@ -8,24 +7,6 @@ namespace Tests
 {
     public class CommonTests
     {
-        [Fact]
-        public void EncryptedPasswordDecryptsOnlyWithItsKey()
-        {
-            string encrypted = Util.Encrypt("pass|word", "admin");
-            Assert.DoesNotContain("|", encrypted);
-            Assert.Equal("pass|word", Util.Decrypt(encrypted, "admin"));
-
-            string other = null;
-            try
-            {
-                other = Util.Decrypt(encrypted, "guest");
-            }
-            catch (CryptographicException)
-            {
-            }
-            Assert.NotEqual("pass|word", other);
-        }
-
         [Fact]
         public void DequeueWaitsForLaterEnqueue()
         {

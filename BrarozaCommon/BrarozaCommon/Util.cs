@@ -3,13 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace BrarozaCommon
 {
     /// <summary>
-    /// 公共工具：日志和用户密码的加密解密
+    /// 公共工具：日志
     /// </summary>
     public static class Util
     {
@@ -28,38 +26,6 @@ namespace BrarozaCommon
             {
                 File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.txt"), line);
             }
-        }
-
-        /// <summary>
-        /// AES 加密，密钥由 key 生成，结果为 Base64（不含 '|'），随机 IV 放在密文前面
-        /// </summary>
-        public static string Encrypt(string text, string key)
-        {
-            using (Aes aes = CreateAes(key))
-            {
-                byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(text), aes.IV);
-                byte[] result = new byte[aes.IV.Length + cipher.Length];
-                aes.IV.CopyTo(result, 0);
-                cipher.CopyTo(result, aes.IV.Length);
-                return Convert.ToBase64String(result);
-            }
-        }
-
-        public static string Decrypt(string text, string key)
-        {
-            byte[] data = Convert.FromBase64String(text);
-            using (Aes aes = CreateAes(key))
-            {
-                byte[] plain = aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16));
-                return Encoding.UTF8.GetString(plain);
-            }
-        }
-
-        static Aes CreateAes(string key)
-        {
-            Aes aes = Aes.Create();
-            aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(key));
-            return aes;
         }
     }
 }
