@@ -64,7 +64,7 @@ namespace SingleLogin
         /// </summary>
         private void HideLoginGrid()
         {
-            if((double)loginWindow.bkGrid.RowDefinitions[2].Height.Value != 0d)
+            if(loginWindow.bkGrid.RowDefinitions[2].Height.Value != 0d)
             {
                 loginWindow.bkGrid.RowDefinitions[2].Height = new GridLength(0);
                 loginWindow.Height = loginWindow.Height - 32;
@@ -76,7 +76,7 @@ namespace SingleLogin
         /// </summary>
         private void ShowLoginGrid()
         {
-            if ((double)loginWindow.bkGrid.RowDefinitions[1].Height.Value == 0d)
+            if (loginWindow.bkGrid.RowDefinitions[1].Height.Value == 0d)
             {
                 loginWindow.bkGrid.RowDefinitions[1].Height = new GridLength(32);
                 loginWindow.Height = loginWindow.Height + 32;
