@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
-using Utils = BrarozaCommon.Util;
 using BrarozaCommon;
 using plc;
 
@@ -222,7 +221,7 @@ namespace SingleLogin
                 }
 
                 str = str + "\\userinfo.txt";
-                Utils.Log("Save username and pwd: file paht=" + str);
+                Util.Log("Save username and pwd: file paht=" + str);
                 FileStream fs = new FileStream(str, FileMode.Create, FileAccess.Write);
                 string pwdEncryted = Convert.ToBase64String(ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(strPassword), null, DataProtectionScope.CurrentUser));
 
