@@ -742,8 +742,7 @@ namespace SingleLogin
                 else
                 {
                     //进入主界面
-                    ThreadStart ts = EnterMainWindow;
-                    new Thread(ts) { IsBackground = true }.Start();
+                    new Thread(EnterMainWindow) { IsBackground = true }.Start();
                 }
 
             }
