@@ -127,46 +127,46 @@ namespace HQServer
             }
         }
 
-        IEnumerable<string> Handle(string[] f, Session session)
+        IEnumerable<string> Handle(string[] fields, Session session)
         {
-            switch (f[0])
+            switch (fields[0])
             {
                 case "LOGIN":
                     {
-                        string[] user = FindUser(f[1]);
-                        if (user == null || user[1] != f[2])
+                        string[] user = FindUser(fields[1]);
+                        if (user == null || user[1] != fields[2])
                         {
                             throw new Exception("用户名或密码错误");
                         }
-                        if (f[1] != "guest")
+                        if (fields[1] != "guest")
                         {
-                            foreach (Session old in sessions.Where(s => s.name == f[1]).ToList())
+                            foreach (Session old in sessions.Where(s => s.name == fields[1]).ToList())
                             {
                                 old.writer.WriteLine("KICK|您的账号已在其他地方登录");
                                 old.client.Close();
                                 sessions.Remove(old);
                             }
                         }
-                        session.name = f[1];
+                        session.name = fields[1];
                         session.token = Guid.NewGuid().ToString("N");
                         sessions.Add(session);
                         return new[] { session.token };
                     }
                 case "REGISTER":
-                    if (f[1].Length == 0 || FindUser(f[1]) != null)
+                    if (fields[1].Length == 0 || FindUser(fields[1]) != null)
                     {
-                        throw new Exception("用户名 " + f[1] + " 已存在或为空");
+                        throw new Exception("用户名 " + fields[1] + " 已存在或为空");
                     }
-                    File.AppendAllText(Path.Combine(dataDir, "users.txt"), f[1] + "|" + f[2] + "|" + Environment.NewLine);
+                    File.AppendAllText(Path.Combine(dataDir, "users.txt"), fields[1] + "|" + fields[2] + "|" + Environment.NewLine);
                     return new string[0];
                 case "FRONT":
-                    if (!sessions.Any(s => s.name == f[1]))
+                    if (!sessions.Any(s => s.name == fields[1]))
                     {
-                        throw new Exception("用户 " + f[1] + " 没有登录认证服务器");
+                        throw new Exception("用户 " + fields[1] + " 没有登录认证服务器");
                     }
                     return new string[0];
                 case "HISTORY":
-                    if (!sessions.Any(s => s.name == f[1] && s.token == f[2]))
+                    if (!sessions.Any(s => s.name == fields[1] && s.token == fields[2]))
                     {
                         throw new Exception("令牌无效");
                     }
@@ -175,15 +175,15 @@ namespace HQServer
                     return File.ReadAllLines(Path.Combine(dataDir, "codes.txt")).Where(l => l.Trim().Length > 0);
                 case "RIGHTS":
                     {
-                        string[] user = FindUser(f[1]) ?? throw new Exception("用户 " + f[1] + " 不存在");
+                        string[] user = FindUser(fields[1]) ?? throw new Exception("用户 " + fields[1] + " 不存在");
                         return user[2].Split(',', StringSplitOptions.RemoveEmptyEntries);
                     }
                 case "UPDATE":
-                    return FindUpdate(f[1]);
+                    return FindUpdate(fields[1]);
                 case "FILE":
-                    return new[] { Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dataDir, "update", f[1]))) };
+                    return new[] { Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dataDir, "update", fields[1]))) };
                 default:
-                    throw new Exception("未知的请求 " + f[0]);
+                    throw new Exception("未知的请求 " + fields[0]);
             }
         }
 
