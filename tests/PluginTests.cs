@@ -12,11 +12,11 @@ namespace Tests
     /// </summary>
     public class TestPlugin : IPlugin
     {
-        public static string notifiedUsername;
+        public static string notified;
 
         public void Notify(int type, string username, bool isGuest)
         {
-            notifiedUsername = type + username + isGuest;
+            notified = type + username + isGuest;
         }
 
         public void Show()
@@ -51,7 +51,7 @@ namespace Tests
             Assert.True(PluginManager.pluginInfoDict["Quote"].isCanUse);
 
             API.NotifyAllLoadedPlugin(1, "admin", false);
-            Assert.Equal("1adminFalse", TestPlugin.notifiedUsername);
+            Assert.Equal("1adminFalse", TestPlugin.notified);
 
             server.Stop();
             Assert.False(Init("admin", notused).Item1);
